@@ -104,7 +104,7 @@ namespace CatMQ.Service.Api
         /// Builds the configuration for a new queue from an API request, starting from the engine's
         /// defaults so that anything omitted keeps its default value.
         /// </summary>
-        public static CMqQueueConfiguration ToConfiguration(string queueName, QueueSettingsDto settings)
+        public static CMqQueueConfiguration ToConfiguration(this QueueSettingsDto settings, string queueName)
         {
             // Every check runs before the configuration is built, so a rejected request builds
             // nothing. Only outstanding deliveries needs at least 1, since 0 is accepted for the
@@ -157,7 +157,7 @@ namespace CatMQ.Service.Api
         /// Applies a partial update onto an existing configuration, leaving everything it does not
         /// mention untouched.
         /// </summary>
-        public static void ApplyUpdate(CMqQueueConfiguration configuration, QueueSettingsUpdateDto update)
+        public static void ApplyUpdate(this CMqQueueConfiguration configuration, QueueSettingsUpdateDto update)
         {
             // These three checks run before any assignment, so a value they reject leaves the
             // configuration untouched.
@@ -202,7 +202,7 @@ namespace CatMQ.Service.Api
         /// <summary>
         /// Renders a queue descriptor and its configuration as the API's queue DTO.
         /// </summary>
-        public static QueueDto ToQueue(CMqQueueDescriptor queue, CMqQueueConfiguration configuration) => new()
+        public static QueueDto ToQueue(this CMqQueueDescriptor queue, CMqQueueConfiguration configuration) => new()
         {
             Name = queue.QueueName,
             IsDeadLetter = configuration.IsDeadLetter,
@@ -240,7 +240,7 @@ namespace CatMQ.Service.Api
         /// <summary>
         /// Tells whether a content type names JSON, either plainly or through a "+json" suffix.
         /// </summary>
-        public static bool IsJson(string contentType)
+        public static bool IsJson(this string contentType)
         {
             // Parameters after the first semicolon are dropped, so "application/problem+json;
             // charset=utf-8" is read as "application/problem+json" and counts as JSON.
@@ -290,7 +290,7 @@ namespace CatMQ.Service.Api
         /// <summary>
         /// Renders a message descriptor as the API's message DTO.
         /// </summary>
-        public static MessageDto ToMessage(CMqEnqueuedMessageDescriptor message, bool includeBody)
+        public static MessageDto ToMessage(this CMqEnqueuedMessageDescriptor message, bool includeBody)
         {
             var dto = new MessageDto
             {

@@ -1,0 +1,42 @@
+using CatMQ.Service.Models.Data;
+using System.Text.Json;
+
+namespace CatMQ.Service.Configuration;
+
+/// <summary>
+/// The service's own settings files, kept in the data folder.
+/// </summary>
+public static class Configs
+{
+    private static readonly JsonSerializerOptions jsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly object fileLock = new();
+
+    /// <summary>
+    /// Set once by Program from the DataPath setting.
+    /// </summary>
+    public static string DataPath { get; set; }
+
+    private static string AccountsFile => Path.Combine(DataPath, "accounts.json");
+
+    /// <summary>
+    /// The accounts in accounts.json; a missing file reads as none.
+    /// </summary>
+    public static List<Account> GetAccounts()
+    {
+        lock (fileLock)
+        {
+            return File.Exists(AccountsFile)
+                ? JsonSerializer.Deserialize<List<Account>>(File.ReadAllText(AccountsFile), jsonOptions) ?? []
+                : [];
+        }
+    }
+
+    public static void PutAccounts(List<Account> accounts)
+    {
+        lock (fileLock)
+        {
+            Directory.CreateDirectory(DataPath);
+            File.WriteAllText(AccountsFile, JsonSerializer.Serialize(accounts, jsonOptions));
+        }
+    }
+}
