@@ -528,14 +528,14 @@ public partial class CMqServer(string dataPath)
             && !message.Holders.Contains(subscriber)
             && (queue.Configuration.ConsumptionScheme == CMqConsumptionScheme.AllConsumers || message.Holders.Count == 0);
 
-    private Delivery StartDelivery(QueueState queue, CMqEnqueuedMessageDescriptor message, CMqSubscriberDescriptor subscriber, string leaseId, DateTime expiresAt)
+    private Delivery StartDelivery(QueueState queue, CMqEnqueuedMessageDescriptor message, CMqSubscriberDescriptor subscriber, string leaseId, DateTime now, TimeSpan lease)
     {
-        var delivery = new Delivery { LeaseId = leaseId, Queue = queue, Message = message, Subscriber = subscriber, ExpiresAt = expiresAt };
+        var delivery = new Delivery { LeaseId = leaseId, Queue = queue, Message = message, Subscriber = subscriber, ExpiresAt = now + lease };
         message.DeliveryAttempt++;
         message.Holders.Add(subscriber);
         subscriber.InFlight++;
         subscriber.AttemptedDeliveryCount++;
-        queue.LastDeliveryAt = DateTime.UtcNow;
+        queue.LastDeliveryAt = now;
         queue.Deliveries.Add(delivery);
         if (leaseId != null)
         {
@@ -689,7 +689,7 @@ public partial class CMqServer(string dataPath)
                     }
                     if (CanDeliver(queue, message, subscriber, now))
                     {
-                        var delivery = StartDelivery(queue, message, subscriber, Guid.NewGuid().ToString("N"), now + lease);
+                        var delivery = StartDelivery(queue, message, subscriber, Guid.NewGuid().ToString("N"), now, lease);
                         queue.Stats.DeliveredMessageCount++;
                         leased.Add(new CMqLeasedMessage { LeaseId = delivery.LeaseId, LeaseExpiresAt = delivery.ExpiresAt, Message = message.Copy() });
                     }

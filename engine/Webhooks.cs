@@ -146,7 +146,7 @@ public partial class CMqServer
                 {
                     return;
                 }
-                var delivery = StartDelivery(queue, message, subscriber, null, now);
+                var delivery = StartDelivery(queue, message, subscriber, null, now, TimeSpan.Zero);
                 _ = PushAsync(delivery, message.Copy(), subscriber.Webhook.Settings, subscriber.Secret);
             }
         }
