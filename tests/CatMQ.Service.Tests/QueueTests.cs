@@ -199,6 +199,7 @@ public class QueueTests
             dataPath = service.DataPath;
             await client.Put($"{API}/queues/kept", new { persistence = "persistent", maxDepth = 5, deadLetter = new { } });
             await client.Put($"{API}/queues/lost");
+            await client.Put($"{API}/queues/kept/webhooks/hook", new { url = "http://127.0.0.1:9/", enabled = false });
             await client.Publish("kept", new { body = 1 });
             await client.Publish("kept", new { body = "two", contentType = "text/plain" });
             await client.DeleteAsync($"{API}/queues/kept/messages/2");
@@ -213,6 +214,7 @@ public class QueueTests
             Assert.Equal(1, (await client.Get($"{API}/queues/kept/messages/1")).GetProperty("body").GetInt32());
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"{API}/queues/kept.dlq")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{API}/queues/lost")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"{API}/queues/kept/webhooks/hook")).StatusCode);
 
             await client.Publish("kept", new { body = 3 });
             Assert.Equal("3", (await client.Get($"{API}/queues/kept/messages?cursor=1")).GetProperty("items")[0].GetProperty("serialNumber").GetString());
