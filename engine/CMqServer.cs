@@ -308,7 +308,8 @@ public partial class CMqServer(string dataPath)
             {
                 Upsert(deadLetter);
             }
-            else if (!queue.Configuration.IsDeadLetter && _queues.TryGetValue(configuration.QueueName + ".dlq", out var orphan))
+            else if (!queue.Configuration.IsDeadLetter && _queues.TryGetValue(configuration.QueueName + ".dlq", out var orphan)
+                && orphan.Configuration.IsDeadLetter)
             {
                 RemoveQueue(orphan);
             }

@@ -15,6 +15,7 @@ public class PageTests
         Assert.Contains("window.chartDataUrl = '/queue/orders?handler=ChartData'", page);
         Assert.Contains("/lib/chartjs/queueChart.js?v=", page);
         Assert.Contains("/lib/chartjs/chart.umd.min.js", page);
+        Assert.Contains("Chart", await client.GetStringAsync("/lib/chartjs/chart.umd.min.js"));
         Assert.Contains("function fmt(", await client.GetStringAsync("/js/site.js"));
         Assert.DoesNotContain("alert-danger", page);
 

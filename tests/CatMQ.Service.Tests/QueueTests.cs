@@ -192,11 +192,10 @@ public class QueueTests
     [Fact]
     public async Task PersistentQueueKeepsSettingsAndMessagesAcrossARestart()
     {
-        string dataPath;
-        using (var service = new Service())
+        string dataPath = Path.Combine(Path.GetTempPath(), "catmq-tests", Guid.NewGuid().ToString("N"));
+        using (var service = new Service(dataPath))
         {
             var client = service.CreateClient();
-            dataPath = service.DataPath;
             await client.Put($"{API}/queues/kept", new { persistence = "persistent", maxDepth = 5, deadLetter = new { } });
             await client.Put($"{API}/queues/lost");
             await client.Put($"{API}/queues/kept/webhooks/hook", new { url = "http://127.0.0.1:9/", enabled = false });
@@ -219,5 +218,6 @@ public class QueueTests
             await client.Publish("kept", new { body = 3 });
             Assert.Equal("3", (await client.Get($"{API}/queues/kept/messages?cursor=1")).GetProperty("items")[0].GetProperty("serialNumber").GetString());
         }
+        Directory.Delete(dataPath, recursive: true);
     }
 }

@@ -15,7 +15,18 @@ public sealed class Service(string dataPath = null) : WebApplicationFactory<Prog
 {
     public string DataPath { get; } = dataPath ?? Path.Combine(Path.GetTempPath(), "catmq-tests", Guid.NewGuid().ToString("N"));
 
+    private readonly bool ownsDataPath = dataPath == null;
+
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("DataPath", DataPath);
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        if (ownsDataPath && Directory.Exists(DataPath))
+        {
+            Directory.Delete(DataPath, recursive: true);
+        }
+    }
 }
 
 public static class Http
