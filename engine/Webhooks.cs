@@ -147,7 +147,9 @@ public partial class CMqServer
                     return;
                 }
                 var delivery = StartDelivery(queue, message, subscriber, null, now, TimeSpan.Zero);
-                _ = PushAsync(delivery, message.Copy(), subscriber.Webhook.Settings, subscriber.Secret);
+                var (copy, settings, secret) = (message.Copy(), subscriber.Webhook.Settings, subscriber.Secret);
+                // Run apart from this loop, which a push that fails at once would otherwise change under it.
+                _ = Task.Run(() => PushAsync(delivery, copy, settings, secret));
             }
         }
     }
