@@ -16,10 +16,36 @@ public class PageTests
         Assert.Contains("/lib/chartjs/queueChart.js?v=", page);
         Assert.Contains("/lib/chartjs/chart.umd.min.js", page);
         Assert.Contains("Chart", await client.GetStringAsync("/lib/chartjs/chart.umd.min.js"));
+        foreach (string file in new[] { "/lib/bootstrap/bootstrap.min.css", "/lib/bootstrap-icons/bootstrap-icons.min.css", "/lib/bootstrap/bootstrap.bundle.min.js" })
+        {
+            Assert.Contains($"\"{file}\"", page);
+            Assert.NotEmpty(await client.GetByteArrayAsync(file));
+        }
+        Assert.NotEmpty(await client.GetByteArrayAsync("/lib/bootstrap-icons/fonts/bootstrap-icons.woff2"));
         Assert.Contains("function fmt(", await client.GetStringAsync("/js/site.js"));
         Assert.DoesNotContain("alert-danger", page);
 
         Assert.Contains("The queue '&lt;b&gt;' does not exist.", await client.GetStringAsync("/queue/%3Cb%3E"));
+    }
+
+    [Fact]
+    public async Task QueuesAndMessagesPagesListWhatTheEngineHolds()
+    {
+        using var service = new Service();
+        var client = service.CreateClient();
+        Assert.Contains("No queues.", await client.GetStringAsync("/Queues"));
+        await client.Put("/api/v1/queues/orders");
+        await client.Put("/api/v1/queues/alpha");
+        await client.Publish("orders", new { body = 1, messageType = "first" });
+        await client.Publish("orders", new { body = 2, messageType = "second" });
+
+        string queues = await client.GetStringAsync("/Queues");
+        Assert.Matches(@"<a href=""/queue/alpha"">alpha</a>(.|\n)*<a href=""/queue/orders"">orders</a></td>\s*<td class=""text-end"">2</td>", queues);
+
+        string messages = await client.GetStringAsync("/messages/orders");
+        Assert.Contains("<td>first</td>", messages);
+        Assert.Contains("<td>second</td>", messages);
+        Assert.Contains("The queue &#x27;&lt;b&gt;&#x27; does not exist.", await client.GetStringAsync("/messages/%3Cb%3E"));
     }
 
     [Fact]
