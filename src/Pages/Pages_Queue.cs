@@ -503,7 +503,7 @@ namespace CatMQ.Service.Pages
                             <td class=""text-end""><a id=""q-queueDepth""");
             BeginWriteAttribute("href", " href=\"", 19375, "\"", 19408, 2);
             WriteAttributeValue("", 19382, "/messages/", 19382, 10, true);
-            WriteAttributeValue("", 19392, Model.QueueName, 19392, 16, false);
+            WriteAttributeValue("", 19392, Uri.EscapeDataString(Model.QueueName), 19392, 16, false);
             EndWriteAttribute();
             WriteLiteral(@">...</a></td>
                             <td class=""text-end"" id=""q-currentOutstandingDeliveries"">...</td>

@@ -26,6 +26,8 @@ public class PageTests
         Assert.DoesNotContain("alert-danger", page);
 
         Assert.Contains("The queue '&lt;b&gt;' does not exist.", await client.GetStringAsync("/queue/%3Cb%3E"));
+        await client.Put("/api/v1/queues/a%23b");
+        Assert.Contains("href=\"/messages/a%23b\"", await client.GetStringAsync("/queue/a%23b"));
     }
 
     [Fact]
