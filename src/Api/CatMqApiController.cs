@@ -72,6 +72,7 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
     [HttpDelete("accounts/{accountId:guid}")]
     public IActionResult DeleteAccount(Guid accountId)
     {
+        using var accountsLock = Configs.EnterAccountsLock();
         var accounts = Configs.GetAccounts();
 
         // Removal happens on the loaded list, which is written back only when something was
@@ -88,6 +89,7 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
     [HttpDelete("accounts/{accountId:guid}/api-keys/{apiKeyId:guid}")]
     public IActionResult DeleteApiKey(Guid accountId, Guid apiKeyId)
     {
+        using var accountsLock = Configs.EnterAccountsLock();
         var accounts = Configs.GetAccounts();
         var account = accounts.FirstOrDefault(o => o.Id == accountId);
         if (account == null)

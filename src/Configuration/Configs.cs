@@ -9,12 +9,18 @@ namespace CatMQ.Service.Configuration;
 public static class Configs
 {
     private static readonly JsonSerializerOptions jsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-    private static readonly object fileLock = new();
+    private static readonly Lock fileLock = new();
 
     /// <summary>
     /// Set once by Program from the DataPath setting.
     /// </summary>
     public static string DataPath { get; set; }
+
+    /// <summary>
+    /// Held by a caller across reading, changing and writing the accounts, so that two changes at
+    /// the same time do not lose one of them.
+    /// </summary>
+    public static Lock.Scope EnterAccountsLock() => fileLock.EnterScope();
 
     private static string AccountsFile => Path.Combine(DataPath, "accounts.json");
 

@@ -24,8 +24,13 @@ public class QueueTests
         using var service = new Service();
         var client = service.CreateClient();
         Guid account = Guid.NewGuid(), key = Guid.NewGuid();
+        var others = Enumerable.Range(0, 20).Select(_ => Guid.NewGuid()).ToList();
         Directory.CreateDirectory(service.DataPath);
-        File.WriteAllText(Path.Combine(service.DataPath, "accounts.json"), $$"""[{"id":"{{account}}","apiKeys":[{"id":"{{key}}"}]}]""");
+        File.WriteAllText(Path.Combine(service.DataPath, "accounts.json"),
+            $$"""[{"id":"{{account}}","apiKeys":[{"id":"{{key}}"}]}{{string.Concat(others.Select(o => $$""",{"id":"{{o}}"}"""))}}]""");
+
+        // Deletions at the same moment each keep the others'.
+        await Task.WhenAll(others.Select(o => client.DeleteAsync($"{API}/accounts/{o}")));
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"{API}/accounts/{account}/api-keys/{key}")).StatusCode);
         Assert.Equal("api_key_not_found", (await (await client.DeleteAsync($"{API}/accounts/{account}/api-keys/{key}")).Json()).Code());
