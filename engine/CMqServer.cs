@@ -602,6 +602,10 @@ public partial class CMqServer(string dataPath)
                 subscriber.DeferredDeliveryCount++;
                 queue.Stats.DeferredDeliveryCount++;
                 message.DeferredUntil = DateTime.UtcNow + result.DeferDuration;
+                if (queue.Folder != null)
+                {
+                    WriteJson(MessageFile(queue, message.SerialNumber), message);
+                }
                 Retry(queue, message);
                 break;
             case CMqConsumptionDisposition.DeadLetter:

@@ -207,6 +207,8 @@ public class QueueTests
             await client.Publish("kept", new { body = 1 });
             await client.Publish("kept", new { body = "two", contentType = "text/plain" });
             await client.DeleteAsync($"{API}/queues/kept/messages/2");
+            var leased = (await client.Post($"{API}/queues/kept/messages/receive", new { consumer = "w", waitSeconds = 0 })).GetProperty("items")[0];
+            await client.PostAsJsonAsync($"{API}/leases/{leased.GetProperty("leaseId").GetString()}/ack", new { disposition = "defer", deferSeconds = 3600 });
         }
 
         using (var service = new Service(dataPath))
@@ -215,7 +217,9 @@ public class QueueTests
             var queue = await client.Get($"{API}/queues/kept");
             Assert.Equal(5, queue.GetProperty("settings").GetProperty("maxDepth").GetInt32());
             Assert.Equal(1, queue.GetProperty("stats").GetProperty("depth").GetInt32());
-            Assert.Equal(1, (await client.Get($"{API}/queues/kept/messages/1")).GetProperty("body").GetInt32());
+            var kept = await client.Get($"{API}/queues/kept/messages/1");
+            Assert.Equal(1, kept.GetProperty("body").GetInt32());
+            Assert.NotEqual(JsonValueKind.Null, kept.GetProperty("deferredUntil").ValueKind);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"{API}/queues/kept.dlq")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{API}/queues/lost")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"{API}/queues/kept/webhooks/hook")).StatusCode);
