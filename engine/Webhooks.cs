@@ -33,7 +33,10 @@ public class CMqWebhookDescriptor
 
 public partial class CMqServer
 {
-    private static readonly HttpClient httpClient = new();
+    /// <summary>
+    /// No timeout of its own: a webhook's TimeoutSeconds alone bounds its calls.
+    /// </summary>
+    private static readonly HttpClient httpClient = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     private static string NewSecret() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
 
