@@ -149,7 +149,7 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
 
         var dto = GetQueueDto(queue);
 
-        return exists ? Ok(dto) : StatusCode(201, dto);
+        return exists ? Ok(dto) : StatusCode(StatusCodes.Status201Created, dto);
     }
 
     [HttpGet("queues/{queue}")]
@@ -323,11 +323,11 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
                 }
                 catch (ArgumentException ex)
                 {
-                    results.Add(new PublishItemResultDto { Status = "rejected", Error = new ProblemDto { Status = 400, Code = "invalid_request", Title = ex.Message } });
+                    results.Add(new PublishItemResultDto { Status = "rejected", Error = new ProblemDto { Status = StatusCodes.Status400BadRequest, Code = "invalid_request", Title = ex.Message } });
                 }
                 catch (CMqQueueFullException ex)
                 {
-                    results.Add(new PublishItemResultDto { Status = "rejected", Error = new ProblemDto { Status = 429, Code = "queue_full", Title = ex.Message } });
+                    results.Add(new PublishItemResultDto { Status = "rejected", Error = new ProblemDto { Status = StatusCodes.Status429TooManyRequests, Code = "queue_full", Title = ex.Message } });
                 }
             }
 
@@ -539,7 +539,7 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
         // A secret is returned only when PutWebhook issued a new one, which is answered with 201;
         // otherwise 200 without the secret.
         return newSecret != null
-            ? StatusCode(201, WebhookDto.From(created, newSecret))
+            ? StatusCode(StatusCodes.Status201Created, WebhookDto.From(created, newSecret))
             : Ok(WebhookDto.From(created));
     }
 
