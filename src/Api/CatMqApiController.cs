@@ -278,10 +278,10 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
 
         if (message.IdempotencyKey == null)
         {
-            var serialNumber = mqServer.Enqueue(queue, message.Defer, message.MessageType, message.Body, message.ContentType,
+            var enqueuedId = mqServer.Enqueue(queue, message.Defer, message.MessageType, message.Body, message.ContentType,
                 message.Headers, message.Binary);
 
-            return new PublishItemResultDto { Status = "accepted", MessageId = serialNumber };
+            return new PublishItemResultDto { Status = "accepted", MessageId = enqueuedId };
         }
 
         // With a key, the store decides whether the enqueue delegate runs; a repeated key returns
@@ -490,14 +490,14 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
             throw new ArgumentException("Each acknowledgment needs a leaseId.");
         }
 
-        var acks = request.Acks.Select(o => (o.LeaseId, ParseAck(o))).ToList();
+        var acks = request.Acks.Select(o => (o.LeaseId, Result: ParseAck(o))).ToList();
 
         // ToList forces the acknowledgments to run here, once each, rather than during
         // serialization.
         var results = acks.Select(o => new
         {
             leaseId = o.LeaseId,
-            status = mqServer.AcknowledgeLease(o.LeaseId, o.Item2) switch
+            status = mqServer.AcknowledgeLease(o.LeaseId, o.Result) switch
             {
                 CMqLeaseStatus.Success => "acked",
                 CMqLeaseStatus.NotFound => "notFound",
