@@ -51,7 +51,7 @@ namespace CatMQ.Service.Api
                 // This case comes after the ArgumentException and cancellation cases. Reordering
                 // matters only for exception types that derive from more than one of the cases
                 // above.
-                case TimeoutException timedOut:
+                case TimeoutException:
                     context.HttpContext.Response.Headers.RetryAfter = "1";
                     context.Result = Problems.Create(StatusCodes.Status503ServiceUnavailable, "service_busy",
                         "The server is too busy to handle this request right now.");

@@ -208,7 +208,7 @@ public partial class CatMqApiController(CMqServer mqServer, IdempotencyStore ide
         string? base64 = GetString(item, "bodyBase64");
         // Exactly one body form is allowed: having "body" and having a non-null "bodyBase64" must
         // differ. A JSON null bodyBase64 counts as absent, so it may sit beside a body.
-        if ((item.TryGetProperty("body", out _)) == (base64 != null))
+        if (item.TryGetProperty("body", out _) == (base64 != null))
         {
             throw new ArgumentException("A message must have exactly one of body or bodyBase64.");
         }

@@ -71,7 +71,7 @@ namespace CatMQ.Service.Pages
                 Write(Url.Page(null, "QueueData", new {
                     Model.QueueName
                 }));
-                WriteLiteral(@"';;
+                WriteLiteral(@"';
             const response = await fetch(url);
             if (!response.ok) {
                 console.error(""Failed to load queue data:"", response.status, response.statusText);
